@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Obrovex.App;
+
+public partial class App : Application;

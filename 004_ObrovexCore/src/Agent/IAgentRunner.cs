@@ -1,0 +1,4 @@
+namespace Obrovex.Core.Agent
+{
+    // AgentEventKind, IConfirmer: في مساحة الاسم Obrovex.Core.Agent
+}

@@ -1,0 +1,15 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Obrovex.Core.Profile
+{
+    /// <summary>
+    /// Declaration order fixes the numeric values: Civil is 0, Military 1, Health 2.
+    /// </summary>
+    public enum Sector
+    {
+        Civil,
+        Military,
+        Health
+    }
+}
