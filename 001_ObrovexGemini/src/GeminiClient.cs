@@ -125,7 +125,7 @@ public sealed class GeminiClient
         var token = apiKeyProvider();
         if(string.IsNullOrWhiteSpace(token))
           {
-            throw new BrainException("سجّل دخولك بحساب سند حتى أشتغل.", authProblem: true);
+            throw new BrainException("سجّل دخولك بحساب سند حتى أشتغل.", signInRequired: true);
           }
         // Trimmed so stray whitespace, such as a trailing newline, does not end up in the header.
         return token.Trim();
@@ -149,7 +149,7 @@ public sealed class GeminiClient
           message ?? (code is >= HttpStatusCode.InternalServerError
             ? "سيرفر سند بيه مشكلة هسه. حاول بعد شوية."
             : $"صار خطأ من سيرفر سند ({(int)code})."),
-          authProblem: code == HttpStatusCode.Unauthorized);
+          signInRequired: code == HttpStatusCode.Unauthorized);
       }
     private string RequireKey()
       {

@@ -39,7 +39,7 @@ public sealed class ExcelDescribeTool : ITool
     {
         // Resolved before loading, so only an attached file is ever read.
         var path = AttachedFile.Resolve(attachments, ToolArgs.RequiredString(args, "path"));
-        var table = ExcelData.Load(path, sheet: ToolArgs.OptionalString(args, "sheet"));
+        var table = ExcelData.Load(path, sheetName: ToolArgs.OptionalString(args, "sheet"));
 
         var sb = new StringBuilder();
         sb.AppendLine($"الملف: {Path.GetFileName(path)} | الورقة: {table.Sheet} | الأوراق: {string.Join("، ", ExcelData.SheetNames(path))}");

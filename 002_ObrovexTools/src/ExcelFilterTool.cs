@@ -29,7 +29,7 @@ public sealed class ExcelFilterTool : ITool
         Spec = new ToolSpec(
             Name: "excel_filter",
             Description: "يبحث في ملف اكسل مرفق عن الصفوف التي تحقق شروطاً، ويحسبها البرنامج بدقة على جهاز الموظف، ثم يحفظ النتيجة بملف اكسل جديد ويفتحه للموظف. الملف الأصلي لا يتغير. يرجع لك العدد فقط وليس الأسماء. اكتب أسماء الأعمدة كما رجعت من excel_describe. years_since_at_least: مضى على التاريخ عدد سنوات (value) أو أكثر، مثل الاستحقاق بعد مدة من آخر ترقية.",
-            Risk: RiskLevel.Write,
+            Risk: RiskLevel.Reversible,
             Schema: Schema.Object(
                 [
                     ("path", Schema.String("اسم الملف المرفق أو مساره")),
@@ -61,7 +61,7 @@ public sealed class ExcelFilterTool : ITool
         var result = ExcelQuery.Run(
             table,
             conditions,
-            any: ToolArgs.OptionalString(args, "match") == "any",
+            matchAny: ToolArgs.OptionalString(args, "match") == "any",
             sortBy: ToolArgs.OptionalString(args, "sort_by"),
             descending: ToolArgs.OptionalBool(args, "descending") ?? false,
             today: clock.GetLocalNow().DateTime

@@ -116,6 +116,28 @@ public static partial class ExcelQuery
         wb.SaveAs(path);
     }
 
+    /// <summary>
+    /// Finds the condition's column and checks its value against the op once, so the row loop
+    /// can read it as a number or a date without failing.
+    /// </summary>
+    private static Bound Bind(SheetTable table, Condition condition)
+    {
+        var column = table.Find(condition.Column) ?? throw Unknown(table, condition.Column);
+        var kind = table.KindOf(column);
+        // empty and not_empty need no value.
+        var value = condition.Value ?? "";
+        var wanted = condition.Op switch
+        {
+            "equals" or "not_equals" or "contains" or "not_contains" or "empty" or "not_empty" => null,
+            "years_since_at_least" or "years_since_less_than" => ExcelData.AsNumber(value) is null ? "عدد سنوات" : null,
+            _ when kind == ColumnKind.Date => ExcelData.AsDate(value) is null ? "تاريخ مثل 1/1/2020" : null,
+            _ => ExcelData.AsNumber(value) is null ? "رقم" : null,
+        };
+        if (wanted is not null)
+            throw new ToolArgumentException($"القيمة «{value}» ما تنفع لعمود «{table.Headers[column]}»: لازم تكون {wanted}.");
+        return new Bound(column, kind, condition.Op, value);
+    }
+
     private static ToolArgumentException Unknown(SheetTable table, string name) =>
         new($"ما لكيت عمود «{name}». الأعمدة: " + string.Join("، ", table.Headers));
 

@@ -24,7 +24,7 @@ public sealed class FindFilesTool : ITool
             Name: "find_files",
             Description:
                 "يبحث عن ملفات أو مجلدات بجزء من الاسم داخل سطح المكتب والمستندات والتنزيلات ومجلد العمل. يرجع المسارات الكاملة.",
-            Risk: RiskLevel.Read,
+            Risk: RiskLevel.Safe,
             Schema: Schema.Object(
                 [("query", Schema.String("جزء من اسم الملف، مثل: وارد أو تقرير.xlsx"))],
                 "query"));
@@ -66,7 +66,7 @@ public sealed class FindFilesTool : ITool
 }
 
 /// <summary>
-/// Opens a file or folder with the OS default application. Read risk: nothing changes on disk.
+/// Opens a file or folder with the OS default application. Safe: nothing changes on disk.
 /// </summary>
 public sealed class OpenFileTool : ITool
 {
@@ -80,7 +80,7 @@ public sealed class OpenFileTool : ITool
         Spec = new ToolSpec(
             Name: "open_file",
             Description: "يفتح ملفاً أو مجلداً بالبرنامج الافتراضي في ويندوز.",
-            Risk: RiskLevel.Read,
+            Risk: RiskLevel.Safe,
             Schema: Schema.Object(
                 [("path", Schema.String("المسار الكامل كما رجع من find_files"))],
                 "path"));
@@ -117,7 +117,7 @@ public sealed class ReadFileTool : ITool
             Name: "read_file",
             Description:
                 "يقرأ نص ملف (txt أو csv أو docx) ليُلخَّص أو يُقرأ للمستخدم.",
-            Risk: RiskLevel.Read,
+            Risk: RiskLevel.Safe,
             Schema: Schema.Object(
                 [("path", Schema.String("المسار الكامل للملف"))],
                 "path"));

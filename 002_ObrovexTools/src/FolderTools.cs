@@ -5,7 +5,7 @@ using Obrovex.Core.Tools;
 namespace Obrovex.Tools;
 
 /// <summary>
-/// Creates a folder. Write risk.
+/// Creates a folder. Reversible risk.
 /// </summary>
 public sealed class CreateFolderTool : ITool
 {
@@ -19,7 +19,7 @@ public sealed class CreateFolderTool : ITool
         Spec = new ToolSpec(
             Name: "create_folder",
             Description: "ينشئ مجلداً جديداً. المسار النسبي يُنشأ داخل مجلد العمل.",
-            Risk: RiskLevel.Write,
+            Risk: RiskLevel.Reversible,
             Schema: Schema.Object(
                 [("path", Schema.String("مسار المجلد أو اسمه"))],
                 "path"));
@@ -53,7 +53,7 @@ public sealed class MoveFileTool : ITool
         Spec = new ToolSpec(
             Name: "move_file",
             Description: "ينقل ملفاً إلى مجلد آخر بدون الكتابة فوق ملف موجود. ينشئ المجلد إذا لم يكن موجوداً.",
-            Risk: RiskLevel.Write,
+            Risk: RiskLevel.Reversible,
             Schema: Schema.Object(
                 [
                     ("source", Schema.String("المسار الكامل للملف")),
@@ -83,7 +83,7 @@ public sealed class MoveFileTool : ITool
 }
 
 /// <summary>
-/// Deletes by moving to the recycle bin, never permanently. Still Destructive because the
+/// Deletes by moving to the recycle bin, never permanently. Still Sensitive because the
 /// user asked for a deletion.
 /// </summary>
 public sealed class RecycleFileTool : ITool
@@ -98,7 +98,7 @@ public sealed class RecycleFileTool : ITool
         Spec = new ToolSpec(
             Name: "recycle_file",
             Description: "يحذف ملفاً أو مجلداً بنقله إلى سلة المحذوفات (يمكن استرجاعه).",
-            Risk: RiskLevel.Destructive,
+            Risk: RiskLevel.Sensitive,
             Schema: Schema.Object(
                 [("path", Schema.String("المسار الكامل"))],
                 "path"));

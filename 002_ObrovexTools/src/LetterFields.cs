@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Obrovex.Core.Providers;
 using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;
 

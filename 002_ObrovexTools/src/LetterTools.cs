@@ -6,7 +6,7 @@ namespace Obrovex.Tools;
 public sealed class CreateLetterTool:ITool{
  private readonly PathGuard guard;private readonly TimeProvider clock;private readonly Obrovex.Core.Profile.ProfileStore? profile;
  public CreateLetterTool(PathGuard guard,TimeProvider clock,Obrovex.Core.Profile.ProfileStore? profile=null){this.guard=guard;this.clock=clock;this.profile=profile;
-  Spec=new("word_create_letter","ينشئ كتاباً رسمياً جديداً بقالب الكتب الرسمية العراقية ويفتحه في Word. التاريخ يُكتب تلقائياً. استعمله فقط لكتاب جديد. لتعديل كتاب موجود استعمل word_update_letter ولا تنشئ كتاباً جديداً. لا تضع أرقاماً أو أسماء أو تواريخ لم يذكرها المستخدم.",RiskLevel.Write,Schema.Object([("file_name",Schema.String("اسم الملف، مثل: طلب صرف مواد.docx. يُحفظ في مجلد العمل إذا لم يُذكر مسار")),..LetterFields.Editable],"file_name","body"));}
+  Spec=new("word_create_letter","ينشئ كتاباً رسمياً جديداً بقالب الكتب الرسمية العراقية ويفتحه في Word. التاريخ يُكتب تلقائياً. استعمله فقط لكتاب جديد. لتعديل كتاب موجود استعمل word_update_letter ولا تنشئ كتاباً جديداً. لا تضع أرقاماً أو أسماء أو تواريخ لم يذكرها المستخدم.",RiskLevel.Reversible,Schema.Object([("file_name",Schema.String("اسم الملف، مثل: طلب صرف مواد.docx. يُحفظ في مجلد العمل إذا لم يُذكر مسار")),..LetterFields.Editable],"file_name","body"));}
  public ToolSpec Spec{get;}public string DescribeForConfirmation(JsonElement args)=>"";
  public Task<ToolOutcome> ExecuteAsync(JsonElement args,CancellationToken ct){
   // An existing name is never overwritten. If "x.docx" exists, "x (2).docx" is used, then "x
@@ -14,7 +14,7 @@ public sealed class CreateLetterTool:ITool{
   var path=WordPaths.FreeName(guard.Resolve(WordPaths.WithDocx(ToolArgs.RequiredString(args,"file_name"))));
   // Profile values override these defaults, and Merge then lets explicit arguments override the
   // profile.
-  var letter=new LetterContent(ToolArgs.RequiredString(args,"body"),LetterFields.Today(clock),true);
+  var letter=new LetterContent(ToolArgs.RequiredString(args,"body"),LetterFields.Today(clock),true,Greeting:LetterFields.DefaultGreeting,Closing:LetterFields.DefaultClosing);
   // ملف الموظف يعبئ اسم الموقّع وعنوانه والجهة تلقائياً.
   var me=profile?.Current;if(me is not null)letter=letter with{SignerName=me.SignerName,SignerTitle=me.JobTitle,Organization=me.Organization};
   // A new letter has no border or page numbers unless the arguments ask for them.
@@ -34,7 +34,7 @@ public sealed class CreateLetterTool:ITool{
 public sealed class UpdateLetterTool:ITool{
  readonly PathGuard guard;private readonly string backupFolder;private readonly Obrovex.Core.Profile.ProfileStore? profile;
  public UpdateLetterTool(PathGuard guard,string backupFolder,Obrovex.Core.Profile.ProfileStore? profile=null){this.guard=guard;this.backupFolder=backupFolder;this.profile=profile;
-  Spec=new("word_update_letter","يعدّل كتاباً أنشأه سند سابقاً في نفس الملف ونفس نافذة Word: أرسل فقط الحقول التي تتغير. نص فارغ يحذف الحقل. يحفظ نسخة احتياطية من الأصل قبل التعديل.",RiskLevel.Write,Schema.Object([("path",Schema.String("المسار الكامل للكتاب كما رجع عند إنشائه")),..LetterFields.Editable],"path"));}
+  Spec=new("word_update_letter","يعدّل كتاباً أنشأه سند سابقاً في نفس الملف ونفس نافذة Word: أرسل فقط الحقول التي تتغير. نص فارغ يحذف الحقل. يحفظ نسخة احتياطية من الأصل قبل التعديل.",RiskLevel.Reversible,Schema.Object([("path",Schema.String("المسار الكامل للكتاب كما رجع عند إنشائه")),..LetterFields.Editable],"path"));}
  public ToolSpec Spec{get;}public string DescribeForConfirmation(JsonElement args)=>"";
  public Task<ToolOutcome> ExecuteAsync(JsonElement args,CancellationToken ct){
   var path=guard.Resolve(ToolArgs.RequiredString(args,"path"));
@@ -64,7 +64,7 @@ public sealed class UpdateLetterTool:ITool{
 public sealed class FormatWordTool:ITool{
  private readonly PathGuard guard;private readonly string backupFolder;
  public FormatWordTool(PathGuard guard,string backupFolder){this.guard=guard;this.backupFolder=backupFolder;
-  Spec=new("word_format","يضيف إطاراً أو ترقيم صفحات إلى أي ملف Word موجود، حتى لو لم يُنشئه سند. يحفظ نسخة احتياطية قبل التعديل.",RiskLevel.Write,Schema.Object([("path",Schema.String("المسار الكامل لملف docx")),("page_border",Schema.Boolean("true لإضافة إطار")),("page_numbers",Schema.Boolean("true لترقيم الصفحات"))],"path"));}
+  Spec=new("word_format","يضيف إطاراً أو ترقيم صفحات إلى أي ملف Word موجود، حتى لو لم يُنشئه سند. يحفظ نسخة احتياطية قبل التعديل.",RiskLevel.Reversible,Schema.Object([("path",Schema.String("المسار الكامل لملف docx")),("page_border",Schema.Boolean("true لإضافة إطار")),("page_numbers",Schema.Boolean("true لترقيم الصفحات"))],"path"));}
  public ToolSpec Spec{get;}public string DescribeForConfirmation(JsonElement args)=>"";
  public Task<ToolOutcome> ExecuteAsync(JsonElement args,CancellationToken ct){
   var path=guard.Resolve(ToolArgs.RequiredString(args,"path"));
@@ -77,7 +77,7 @@ public sealed class FormatWordTool:ITool{
   var backup=Backup.Copy(path,backupFolder);
   WordDocuments.ApplyPageOptions(path,page);
   // The document is reopened only if Word had it open.
-  if(opened.WordApp is not null)WordWindows.Show(path,opened.WordApp,activate:false);
+  if(opened.WordApp is not null)WordWindows.Show(path,opened.WordApp);
   return Task.FromResult(ToolOutcome.Ok($"تم التعديل. النسخة الأصلية محفوظة في: {backup}"));}
 }
 /// <summary>
@@ -87,5 +87,5 @@ public sealed class FormatWordTool:ITool{
 static class Backup{public static string Copy(string path,string folder){Directory.CreateDirectory(folder);var stamped=Path.Combine(folder,$"{DateTime.Now:yyyyMMdd-HHmmss-fff}-{Path.GetFileName(path)}");File.Copy(path,stamped);return stamped;}}
 static class WordPaths{
  public static string WithDocx(string name)=>name.EndsWith(".docx",StringComparison.OrdinalIgnoreCase)?name:name+".docx";
- public static string FreeName(string path){if(!File.Exists(path))return path;var folder=Path.GetDirectoryName(path)!;var baseName=Path.GetFileNameWithoutExtension(path);for(var number=2;;number++){var candidate=Path.Combine(folder,$"{baseName} ({number}).docx");if(!File.Exists(candidate))return candidate;}}
+ public static string FreeName(string path){if(!File.Exists(path))return path;var folder=Path.GetDirectoryName(path)!;var baseName=Path.GetFileNameWithoutExtension(path);var extension=Path.GetExtension(path);for(var number=2;;number++){var candidate=Path.Combine(folder,$"{baseName} ({number}){extension}");if(!File.Exists(candidate))return candidate;}}
 }

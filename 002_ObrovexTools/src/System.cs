@@ -10,7 +10,7 @@ public sealed class VolumeTool : ITool
     public ToolSpec Spec { get; } = new(
         "set_volume",
         "يغيّر مستوى صوت الحاسبة أو يكتمه.",
-        RiskLevel.Low,
+        RiskLevel.Reversible,
         Schema.Object([
             ("percent", Schema.Integer("المستوى من 0 إلى 100")),
             ("mute", Schema.Boolean("true للكتم، false لإلغاء الكتم"))]));
@@ -50,7 +50,7 @@ public sealed class ShutdownTool : ITool
     public ToolSpec Spec { get; } = new(
         "shutdown_computer",
         $"يطفي الحاسبة أو يعيد تشغيلها بعد {DelaySeconds} ثانية (يمكن إلغاؤه بـ cancel_shutdown).",
-        RiskLevel.High,
+        RiskLevel.Sensitive,
         Schema.Object([("action", Schema.String("نوع العملية", "shutdown", "restart"))],
         required: "action"));
 
@@ -94,7 +94,7 @@ public sealed class CancelShutdownTool : ITool
     public ToolSpec Spec { get; } = new(
         "cancel_shutdown",
         "يلغي إطفاء أو إعادة تشغيل مجدولة.",
-        RiskLevel.Low,
+        RiskLevel.Reversible,
         Schema.Empty());
 
     public string DescribeForConfirmation(JsonElement args) => "";

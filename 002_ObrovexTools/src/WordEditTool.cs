@@ -12,23 +12,23 @@ namespace Obrovex.Tools;
 public sealed class WordEditTool(PathGuard guard, string backupFolder) : ITool
 {
     public ToolSpec Spec { get; } = new(
-        name: "word_edit",
-        description:
+        Name: "word_edit",
+        Description:
             "يعدّل داخل أي ملف Word (docx) موجود، حتى لو لم يُنشئه سند، مع الحفاظ على تنسيقه ونسخة احتياطية قبل التعديل. اقرأ الملف أولاً بـ read_file وانسخ النص المطلوب حرفياً في find أو anchor. " +
             "replace: يبدّل find بـ text في كل مكان. " +
             "insert_after: يضيف فقرة text بعد الفقرة التي فيها anchor. " +
             "delete_paragraph: يحذف الفقرة التي فيها anchor. " +
             "set_font: يغيّر الخط و/أو الحجم لكل الكتاب.",
-        risk: RiskLevel.Confirm,
-        parameters: Schema.Object(
+        Risk: RiskLevel.Sensitive,
+        Schema: Schema.Object([
             ("path", Schema.String("المسار الكامل لملف docx")),
             ("action", Schema.String("نوع التعديل", "replace", "insert_after", "delete_paragraph", "set_font")),
             ("find", Schema.String("النص الموجود حرفياً (لـ replace)")),
             ("anchor", Schema.String("نص يميّز الفقرة المقصودة حرفياً (لـ insert_after وdelete_paragraph)")),
             ("text", Schema.String("النص الجديد (لـ replace وinsert_after). في الكتب الرسمية بالفصحى")),
             ("font", Schema.String("اسم الخط (لـ set_font)، مثل Simplified Arabic")),
-            ("size", Schema.Integer("حجم الخط بالنقاط (لـ set_font)"))),
-        required: ["path", "action"]);
+            ("size", Schema.Integer("حجم الخط بالنقاط (لـ set_font)"))],
+            "path", "action"));
 
     public string DescribeForConfirmation(JsonElement args) => "";
 

@@ -43,7 +43,7 @@ public partial class MainWindow
 
         // أدوات منفصلة في مجلد عمل واحد. سند ما يلمس أي شي بره.
         var registry = new ToolRegistry(DefaultTools.Create(
-            DefaultTools.UserFolders(_settings.ResolvedWorkspace, _attachments), AppCatalog.ForCurrentUser(), backupRoot: Path.Combine(ObrovexSettings.DataFolder, "backups"), profile: _profile, attachments: _attachments));
+            DefaultTools.UserFolders(_settings.ResolvedWorkspace, _attachments), AppCatalog.ForCurrentUser(), TimeProvider.System, backupFolder: Path.Combine(ObrovexSettings.DataFolder, "backups"), profile: _profile, attachments: _attachments));
 
         // مفتاح المطور يذوب بالإعدادات → نرايح البرنامج المركزي. الطريقتان نفس الشي بالنسبة الك.
         var http = new HttpClient { Timeout = TimeSpan.FromSeconds(90) };
@@ -340,10 +340,10 @@ public partial class MainWindow
         Add("أنت", heard, "User");
         switch (ApprovalPhrases.Classify(heard))
         {
-            case SpokenAnswer.Yes:
+            case SpokenAnswer.Approve:
                 _confirmer.Answer(true);
                 break;
-            case SpokenAnswer.No:
+            case SpokenAnswer.Reject:
                 _confirmer.Answer(false);
                 break;
             default:
@@ -453,14 +453,14 @@ public partial class MainWindow
         var name = StepNames.GetValueOrDefault(e.ToolName, e.ToolName);
         var line = e.Kind switch
         {
-            AgentEventKind.Starting => $"⏳ {name}",
-            AgentEventKind.Succeeded => $"✓ {name}",
-            AgentEventKind.Failed => $"✗ {name}: {e.Text}",
-            AgentEventKind.Declined => $"⊘ {name}: انلغى بدون موافقة",
+            AgentEventKind.ToolStarted => $"⏳ {name}",
+            AgentEventKind.ToolSucceeded => $"✓ {name}",
+            AgentEventKind.ToolFailed => $"✗ {name}: {e.Text}",
+            AgentEventKind.ToolRejected => $"⊘ {name}: انلغى بدون موافقة",
             _ => name,
         };
         // الحالة ما تنضاف لسجل المحادثة.
-        if (e.Kind != AgentEventKind.Starting)
+        if (e.Kind != AgentEventKind.ToolStarted)
             Add("", line, "Step");
     }
 

@@ -12,6 +12,9 @@ public enum AgentEventKind
     ToolStarted,
     ToolFinished,
     NeedConfirmation,
+    ToolSucceeded,
+    ToolFailed,
+    ToolRejected,
 }
 
 public record AgentResult(string Reply, bool HitStepLimit);

@@ -5,8 +5,6 @@ using Obrovex.Core.Tools;
 
 namespace Obrovex.Core.Agent;
 
-public enum AgentEventKind { ToolStarted, ToolSucceeded, ToolFailed, ToolRejected }
-
 /// <summary>يوافق المستخدم صراحة على عمل حسّاس قبل تنفيذه.</summary>
 public interface IConfirmer
 {
