@@ -35,7 +35,7 @@ public sealed class LetterTests : IDisposable
         Assert.True(first.Success, first.Message);
         Assert.Contains(ws["طلب صرف (2).docx"], second.Message);
         Assert.Subset(Paras(path).ToHashSet(), new HashSet<string> { "أرجو صرف مواد القرطاسية.", "م/ صرف مواد", "أحمد علي", "مدير القسم",
-            "وزارة الصحة", "دائرة صحة بغداد", "التاريخ: 5/3/2025" });
+            "وزارة الصحة", "دائرة صحة بغداد", "التاريخ: 5/3/2025", "تحية طيبة...", "مع التقدير" });
         var stored = WordDocuments.ReadStored(path)!;
         Assert.Equal(("أحمد علي", "وزارة الصحة\nدائرة صحة بغداد", "م/ صرف مواد", "5/3/2025"),
             (stored.Letter.SignerName, stored.Letter.Organization, stored.Letter.Subject, stored.Letter.Date));
