@@ -16,9 +16,9 @@ namespace Obrovex.Core.Safety
 
         public static SpokenAnswer Classify(string heard)
         {
-            // Punctuation becomes a space so «نعم.» is the word نعم; padding lets whole words match
-            // at either end.
-            var text = " " + ArabicText.Normalize(NotWord().Replace(ArabicText.Normalize(heard), " ")) + " ";
+            // Each run of punctuation and space becomes one space, so «نعم.» is the word نعم; padding
+            // lets whole words match at either end.
+            var text = " " + NotWord().Replace(ArabicText.Normalize(heard), " ") + " ";
             if (No.Any(p => text.Contains(" " + ArabicText.Normalize(p) + " "))) return SpokenAnswer.Reject;
             if (Yes.Any(p => text.Contains(" " + ArabicText.Normalize(p) + " "))) return SpokenAnswer.Approve;
             return SpokenAnswer.Unclear;
