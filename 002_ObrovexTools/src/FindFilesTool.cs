@@ -66,7 +66,8 @@ public sealed class FindFilesTool : ITool
 }
 
 /// <summary>
-/// Opens a file or folder with the OS default application. Safe: nothing changes on disk.
+/// Opens a file or folder with the OS default application. Safe: nothing changes on disk. A program
+/// or script file is refused, because it would run rather than open.
 /// </summary>
 public sealed class OpenFileTool : ITool
 {
@@ -93,10 +94,14 @@ public sealed class OpenFileTool : ITool
         var path = guard.Resolve(ToolArgs.RequiredString(args, "path"));
         if (!File.Exists(path) && !Directory.Exists(path))
             return Task.FromResult(ToolOutcome.Fail("الملف غير موجود."));
+        if (Programs.Contains(Path.GetExtension(path).ToLowerInvariant()))
+            return Task.FromResult(ToolOutcome.Fail($"«{Path.GetFileName(path)}» ملف تشغيل، وما أشغّل ملفات التشغيل. إذا تريد برنامج كلّي اسمه."));
 
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         return Task.FromResult(ToolOutcome.Ok("انفتح " + Path.GetFileName(path) + "."));
     }
+
+    private static readonly string[] Programs = [".exe", ".com", ".bat", ".cmd", ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh", ".msi", ".msc", ".scr", ".pif", ".hta", ".cpl", ".reg"];
 }
 
 /// <summary>

@@ -108,7 +108,9 @@ public static partial class LetterForms
         // Sizes are half-points, so the fallback 32 is 16 pt.
         var size = int.TryParse(Dominant(runs, r => r.RunProperties?.FontSizeComplexScript?.Val?.Value ?? r.RunProperties?.FontSize?.Val?.Value), out var s) ? s : 32;
         // Bold when bold runs hold at least half the non-space characters, for example 50 of 100.
-        var bold = runs.Where(x => x.r.RunProperties?.Bold != null || x.r.RunProperties?.BoldComplexScript != null).Sum(x => x.n) * 2
+        // A bold switched off (w:val="false") is not bold.
+        var bold = runs.Where(x => (x.r.RunProperties?.Bold?.Val?.Value ?? x.r.RunProperties?.Bold != null)
+                                   || (x.r.RunProperties?.BoldComplexScript?.Val?.Value ?? x.r.RunProperties?.BoldComplexScript != null)).Sum(x => x.n) * 2
                     >= runs.Sum(x => x.n);
         var dira = lines.FindIndex(x => x.t.Contains("صورة عن") || x.t.Contains("نسخة من"));
         // Copies the dash style of the first line under the copy label. The default is "- ".

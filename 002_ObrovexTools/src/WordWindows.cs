@@ -31,11 +31,12 @@ internal static class WordWindows
         try
         {
             // FileShare.None fails if any other handle is open. A missing file also throws an
-            // IOException subclass, so it reports as locked.
+            // IOException subclass, and a read-only file or one without write rights throws
+            // UnauthorizedAccessException, so both report as locked.
             using var stream = File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             return false;
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             return true;
         }

@@ -45,6 +45,22 @@ public sealed class DesktopToolTests : IDisposable
     }
 
     [Fact]
+    public async Task OpenFileRunsNoProgramOrScript()
+    {
+        File.WriteAllText(ws["setup.exe"], "");
+        File.WriteAllText(ws["تحديث.BAT"], "");
+        var tool = Tool("open_file");
+
+        foreach (var name in new[] { "setup.exe", "تحديث.BAT" })
+        {
+            var outcome = await Run(tool, new { path = ws[name] });
+
+            Assert.False(outcome.Success);
+            Assert.Contains(name, outcome.Message);
+        }
+    }
+
+    [Fact]
     public async Task RecycleRefusesARootAndAMissingFile()
     {
         var tool = Tool("recycle_file");
