@@ -143,10 +143,10 @@ public sealed class GeminiBrainSession : IBrainSession
             throw;
         }
 
-        // A reply with no content (a safety block or a premature end) must not leave an
-        // empty turn in the history, because Gemini rejects empty turns on the next request.
+        // A reply with no content or no parts (a safety block or a premature end) must not leave
+        // an empty turn in the history, because Gemini rejects empty turns on the next request.
         var content = response!["candidates"]?[0]?["content"];
-        if (content is null)
+        if (content?["parts"] is not JsonArray { Count: > 0 })
         {
             // A block reason picks the refusal line. Without one, the reply is the ask-again line.
             // Either way nothing is added to the history and no tool calls are returned.

@@ -113,17 +113,19 @@ public sealed class GeminiTests : IDisposable
     [Fact]
     public async Task BlockedReplyAddsNoTurnAndRecordedResultsStayPaired()
     {
-        gemini.Reply("""{"promptFeedback":{"blockReason":"SAFETY"}}""")
+        gemini.Reply("""{"promptFeedback":{"blockReason":"SAFETY"}}""").Reply("""{"candidates":[{"content":{"role":"model"}}]}""")
             .Reply(FakeHttp.Call("word_create_letter", new { }, id: "c1")).Reply(FakeHttp.Text("تم"));
         var brain = Brain();
 
         var blocked = await brain.SendUserTextAsync("x", None);
+        var empty = await brain.SendUserTextAsync("y", None);
         var call = (await brain.SendUserTextAsync("اكتب طلب اجازة", None)).Calls.Single();
         brain.RecordToolResults([new(call, ToolOutcome.Ask("شكد المدة؟"))], "شكد المدة؟");
         await brain.SendUserTextAsync("يومين", None);
 
         Assert.Equal(("الخدمة رفضت هذا الطلب.", 0), (blocked.Text, blocked.Calls.Count));
-        var all = gemini.Sent(2)["contents"]!.AsArray();
+        Assert.Equal("ما وصلني رد. عيد الطلب.", empty.Text);
+        var all = gemini.Sent(3)["contents"]!.AsArray();
         var contents = all.TakeLast(5).ToList();
         Assert.Equal(2, all.Count(c => (string?)c!["role"] == "model"));
         Assert.Equal(["user", "model", "user", "model", "user"], contents.Select(c => (string)c!["role"]!));
