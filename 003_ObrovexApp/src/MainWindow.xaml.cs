@@ -33,6 +33,8 @@ public partial class MainWindow
     private readonly AudioRecorder _recorder = new();
     private readonly AudioPlayer _player = new();
     private CancellationTokenSource? _run;
+    // Esc cancels the transcription in flight and puts a fresh one here.
+    private CancellationTokenSource _hearing = new();
 
     public MainWindow()
     {
@@ -303,14 +305,18 @@ public partial class MainWindow
 
         SetStatus("أفهم كلامك…", "Amber");
         // موافقة صوتية بنت محادثة جديدة ما راح تلقى الموافقة إطلاقاً. لازم نفس الجلسة تستمر.
-        if (!_confirmer.IsPending)
+        if (!_confirmer.IsPending && _run is null)
             _client.NewTurn();
         string heard;
+        var hearing = _hearing.Token;
         try
         {
-            // Transcription ignores Esc because it uses CancellationToken.None. Only
-            // BrainException is handled here.
-            heard = await _stt.TranscribeWavAsync(wav, CancellationToken.None);
+            // Esc cancels the transcription, so nothing heard after it is submitted.
+            heard = await _stt.TranscribeWavAsync(wav, hearing);
+        }
+        catch (OperationCanceledException) when (hearing.IsCancellationRequested)
+        {
+            return;
         }
         catch (BrainException ex)
         {
@@ -358,9 +364,10 @@ public partial class MainWindow
         if (text.Length == 0)
             return;
         InputBox.Clear();
-        // Typed text always starts a new turn. While a run is active, SubmitAsync turns it away
-        // anyway.
-        _client.NewTurn();
+        // Typed text starts a new turn, unless a run is active: SubmitAsync turns it away then,
+        // and the run keeps its turn.
+        if (_run is null)
+            _client.NewTurn();
         await SubmitAsync(text);
     }
 
@@ -438,6 +445,8 @@ public partial class MainWindow
         // confirmer gets a "no" rather than hanging.
         _confirmer.Answer(false);
         _run?.Cancel();
+        _hearing.Cancel();
+        _hearing = new CancellationTokenSource();
         if (_recorder.IsRecording)
         {
             MicButton.Tag = null;
@@ -469,9 +478,10 @@ public partial class MainWindow
         ConfirmText.Text = request.Details;
         ConfirmPanel.Visibility = Visibility.Visible;
         ApproveButton.Focus();
-        SetStatus("أنتظر موافقتك", "Danger");
         // نقرأ ما نعرضه بالضبط. أي شي ثاني بيفسد الثقة بكل القراءات الثانية.
         _ = SpeakAsync(request.Details + " توافق؟", CancellationToken.None);
+        // النطق يكتب حالته أول ما يبدي، فحالة الموافقة تنكتب بعده حتى تبقى ظاهرة.
+        SetStatus("أنتظر موافقتك", "Danger");
     }
 
     private void HideConfirmation()
