@@ -91,7 +91,7 @@ public sealed class AgentTests : IDisposable
     [Fact]
     public async Task StepLimitAndUnknownToolEndWithoutAnswer()
     {
-        var brain = new ScriptedBrain(Call("no_such_tool", new { }), Call("get_datetime", new { }), Reply("never read"));
+        var brain = new ScriptedBrain(Call("no_such_tool", new { }), Call("get_datetime", new { }), Call("get_datetime", new { }));
 
         var result = await new AgentRunner(brain, registry, new Confirmer(true), audit, maxSteps: 2).RunAsync("x", steps, CancellationToken.None);
 
@@ -99,6 +99,16 @@ public sealed class AgentTests : IDisposable
         Assert.True(result.HitStepLimit);
         Assert.Equal([("no_such_tool", "unknown_tool"), ("get_datetime", "ok")], audit.Lines);
         Assert.Contains("لا توجد أداة باسم no_such_tool", brain.Sent[0].Outcome.Message);
+    }
+
+    [Fact]
+    public async Task AnswerAfterTheLastAllowedStepIsTheReply()
+    {
+        var brain = new ScriptedBrain(Call("get_datetime", new { }), Call("get_datetime", new { }), Reply("الساعة عشرة."));
+
+        var result = await new AgentRunner(brain, registry, new Confirmer(true), audit, maxSteps: 2).RunAsync("x", steps, CancellationToken.None);
+
+        Assert.Equal(("الساعة عشرة.", false), (result.Reply, result.HitStepLimit));
     }
 
     private static BrainReply Reply(string text) => new(text, []);

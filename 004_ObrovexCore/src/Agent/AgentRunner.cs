@@ -43,8 +43,7 @@ public sealed class AgentRunner
     public async Task<AgentResult> RunAsync(string userText, IProgress<AgentEvent> progress, CancellationToken ct)
     {
         BrainReply reply = await brain.SendUserTextAsync(userText, ct);
-        // Each pass runs one reply's tool calls. If maxSteps is zero or less, the loop never runs
-        // and StepLimitReply comes back even when the first reply has no calls.
+        // Each pass runs one reply's tool calls. If maxSteps is zero or less, the loop never runs.
         for (int step = 0; step < maxSteps; step++)
         {
             // No tool calls means the model answered. The trimmed text ends the run, and the
@@ -79,12 +78,11 @@ public sealed class AgentRunner
                 return new AgentResult(ask, false);
             }
 
-            // After the last allowed step this new reply is never inspected, and the step-limit
-            // reply is returned even if it has no calls.
             reply = await brain.SendToolResultsAsync(list, ct);
         }
 
-        return new AgentResult(StepLimitReply, true);
+        // The reply after the last allowed step is still the answer when it has no calls.
+        return reply.Calls.Count == 0 ? new AgentResult(reply.Text.Trim(), false) : new AgentResult(StepLimitReply, true);
     }
 
     private async Task<ToolOutcome> RunToolAsync(ToolCall call, IProgress<AgentEvent> progress, CancellationToken ct)
