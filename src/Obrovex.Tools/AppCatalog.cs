@@ -58,7 +58,7 @@ public sealed class AppCatalog
 
         // Folders that don't exist are skipped, and unreadable subfolders are passed over instead
         // of throwing. Uninstaller shortcuts are dropped so they are never offered.
-        var submenu = startMenuFolders.Where(Directory.Exists)
+        var shortcuts = startMenuFolders.Where(Directory.Exists)
             .SelectMany(f => Directory.EnumerateFiles(f, "*.lnk",
                 new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
             .Select(p => new Match(p, Path.GetFileNameWithoutExtension(p)))
@@ -67,7 +67,7 @@ public sealed class AppCatalog
 
         // Only an EXACT label is certain. A loose "contains" match can pick the wrong program,
         // so anything fuzzier goes back to the user as a short list to choose from.
-        var exact = submenu.Where(m => ArabicText.Normalize(m.Label) == name).ToList();
+        var exact = shortcuts.Where(m => ArabicText.Normalize(m.Label) == name).ToList();
         if (exact.Count > 0)
         {
             // The same shortcut can sit in both Start Menus. DistinctBy keeps the first, which
@@ -77,7 +77,7 @@ public sealed class AppCatalog
 
         // A name that normalizes to empty is contained in every label, so this returns up to 8
         // arbitrary shortcuts.
-        return submenu
+        return shortcuts
             .Where(m => ArabicText.Normalize(m.Label).Contains(name))
             .DistinctBy(m => m.Label, StringComparer.OrdinalIgnoreCase)
             .Take(8)

@@ -34,8 +34,8 @@ public static partial class ExcelQuery
         var bound = conditions.Select(c => Bind(table, c)).ToList();
 
         // Each date column compared by years gets one added column of years since that date.
-        var serialColumns = bound.Where(b => b.Op.StartsWith("years_since", StringComparison.Ordinal))
-                                 .Select(b => b.Column).Distinct().ToList();
+        var yearsColumns = bound.Where(b => b.Op.StartsWith("years_since", StringComparison.Ordinal))
+                                .Select(b => b.Column).Distinct().ToList();
 
         var all = new List<object?[]>();
         var skipped = 0;
@@ -58,9 +58,9 @@ public static partial class ExcelQuery
                 continue;
             }
 
-            // The appended years values follow serialColumns' order, which is the order of the
+            // The appended years values follow yearsColumns' order, which is the order of the
             // headers built below. The two must stay aligned.
-            all.Add(row.Concat(serialColumns.Select(c => (object?)YearsSince(row[c], today))).ToArray());
+            all.Add(row.Concat(yearsColumns.Select(c => (object?)YearsSince(row[c], today))).ToArray());
         }
 
         if (sortBy is not null)
@@ -77,8 +77,8 @@ public static partial class ExcelQuery
                 .ToList();
         }
 
-        // Built from the same serialColumns list as the values appended to each row.
-        var headers = serialColumns.Select(c => $"سنوات منذ {table.Headers[c]}").ToList();
+        // Built from the same yearsColumns list as the values appended to each row.
+        var headers = yearsColumns.Select(c => $"سنوات منذ {table.Headers[c]}").ToList();
         return new QueryResult(table, all, skipped, headers);
     }
 

@@ -24,11 +24,11 @@ public static partial class LetterForms
             if (body == null) return new FormCheck(false, "الملف ما بيه محتوى.");
             var oldBlocks = Blocks(body);
             // Header paragraphs and the body head together. Distinct drops repeated lines.
-            var lh = LetterheadParagraphs(doc, oldBlocks.Take(LetterStart(oldBlocks)))
+            var letterhead = LetterheadParagraphs(doc, oldBlocks.Take(LetterStart(oldBlocks)))
                 .Select(p => OwnText(p).Trim()).Where(t => t.Length > 0).Distinct().ToList();
-            if (lh.Count == 0)
+            if (letterhead.Count == 0)
                 return new FormCheck(false, "ما لكيت ترويسة بهذا الملف. اختار كتاب من دائرتك بيه اسم الوزارة أو الدائرة فوك.");
-            var joined = string.Join("  ·  ", lh);
+            var joined = string.Join("  ·  ", letterhead);
             return new FormCheck(true, joined.Length > 220 ? joined[..220] + "…" : joined);
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or System.Xml.XmlException or OpenXmlPackageException or FormatException)
@@ -45,28 +45,28 @@ public static partial class LetterForms
 
         var oldBlocks = Blocks(body);
         var keepHead = LetterStart(oldBlocks);
-        var asked = Learn(oldBlocks.Skip(keepHead).ToList(), letter.Date) ?? (LetterLook.Standard with
+        var look = Learn(oldBlocks.Skip(keepHead).ToList(), letter.Date) ?? (LetterLook.Standard with
         {
             Font = MostUsedFont(oldBlocks.Take(keepHead)) ?? "Simplified Arabic",
         });
         foreach (var e in oldBlocks.Skip(keepHead)) e.Remove();
 
         var head = oldBlocks.Take(keepHead).ToList();
-        var hParas = LetterheadParagraphs(doc, head).ToList();
+        var headerParagraphs = LetterheadParagraphs(doc, head).ToList();
         // Only the Arabic label's result is kept. Its negation goes to FormContent, so a header
         // with no date line is reported as such.
-        var field = FillLine(hParas, "التاريخ", letter.Date, "العدد");
-        FillLine(hParas, "Date", letter.Date, "No");
+        var dateFilled = FillLine(headerParagraphs, "التاريخ", letter.Date, "العدد");
+        FillLine(headerParagraphs, "Date", letter.Date, "No");
         // With no number, the existing number text in the header stays as it was.
         if (!string.IsNullOrWhiteSpace(letter.Number))
-            FillLine(hParas, "العدد", letter.Number, "التاريخ");
+            FillLine(headerParagraphs, "العدد", letter.Number, "التاريخ");
         // Header parts are separate parts and need their own Save; saving the main document does
         // not write them.
         foreach (var part in doc.MainDocumentPart.HeaderParts)
             part.Header?.Save();
 
         var sectPr = body.Elements<SectionProperties>().LastOrDefault();
-        foreach (var e in WordDocuments.FormContent(letter, asked, !field))
+        foreach (var e in WordDocuments.FormContent(letter, look, !dateFilled))
         {
             // New blocks go before the last SectionProperties so page setup stays the body's final
             // child.
@@ -112,13 +112,13 @@ public static partial class LetterForms
         var bold = runs.Where(x => (x.r.RunProperties?.Bold?.Val?.Value ?? x.r.RunProperties?.Bold != null)
                                    || (x.r.RunProperties?.BoldComplexScript?.Val?.Value ?? x.r.RunProperties?.BoldComplexScript != null)).Sum(x => x.n) * 2
                     >= runs.Sum(x => x.n);
-        var dira = lines.FindIndex(x => x.t.Contains("صورة عن") || x.t.Contains("نسخة من"));
+        var copiesLine = lines.FindIndex(x => x.t.Contains("صورة عن") || x.t.Contains("نسخة من"));
         // Copies the dash style of the first line under the copy label. The default is "- ".
-        var dashMid = dira >= 0 && dira + 1 < lines.Count && lines[dira + 1].t.StartsWith('-')
-            ? (lines[dira + 1].t.Length > 1 && lines[dira + 1].t[1] == ' ' ? "- " : "-") : "- ";
+        var copiesBullet = copiesLine >= 0 && copiesLine + 1 < lines.Count && lines[copiesLine + 1].t.StartsWith('-')
+            ? (lines[copiesLine + 1].t.Length > 1 && lines[copiesLine + 1].t[1] == ' ' ? "- " : "-") : "- ";
         Paragraph? datePara = null;
         var tail = lines[^1];
-        if (DatePattern().IsMatch(tail.t) && !OnlyDate().IsMatch(tail.t) && !tail.t.StartsWith('-') && (dira < 0 || lines.Count - 1 > dira))
+        if (DatePattern().IsMatch(tail.t) && !OnlyDate().IsMatch(tail.t) && !tail.t.StartsWith('-') && (copiesLine < 0 || lines.Count - 1 > copiesLine))
         {
             datePara = (Paragraph)tail.p.CloneNode(true);
             var t = OwnRuns(datePara).SelectMany(r => r.Elements<Text>()).FirstOrDefault(t => DatePattern().IsMatch(t.Text));
@@ -128,8 +128,8 @@ public static partial class LetterForms
         return new LetterLook(font, size, size, size, bold,
             Prefix(lines.Select(x => x.t), "الى", "إلى"),
             Prefix(lines.Select(x => x.t), "م"),
-            dira >= 0 ? OwnText(lines[dira].p).Trim() : "نسخة منه إلى:",
-            dashMid,
+            copiesLine >= 0 ? OwnText(lines[copiesLine].p).Trim() : "نسخة منه إلى:",
+            copiesBullet,
             lines.Any(x => OnlyDate().IsMatch(x.t) && DatePattern().IsMatch(x.t)),
             lines.Any(x => x.t.Contains("بسم الله")),
             datePara);
@@ -172,10 +172,10 @@ public static partial class LetterForms
             var line = (before.Length > 0 ? before + "      " : "") + $"{label}: {value}" + (after.Length > 0 ? "      " + after : "");
             // All own runs become one run carrying the first non-empty run's properties. Picture
             // runs are not own runs, so logos remain.
-            var keep = OwnRuns(p).FirstOrDefault(r => r.InnerText.Length > 0)?.RunProperties?.CloneNode(true);
+            var properties = OwnRuns(p).FirstOrDefault(r => r.InnerText.Length > 0)?.RunProperties?.CloneNode(true);
             foreach (var r in OwnRuns(p).ToList()) r.Remove();
             var run = new Run();
-            if (keep != null) run.Append(keep);
+            if (properties != null) run.Append(properties);
             run.Append(new Text(line) { Space = SpaceProcessingModeValues.Preserve });
             p.Append(run);
             done = true;

@@ -112,8 +112,8 @@ internal static class WordWindows
             {
                 dynamic word = wordApp;
                 word.Visible = true;
-                dynamic window = word.Documents.Open(path);
-                window.Activate();
+                dynamic document = word.Documents.Open(path);
+                document.Activate();
                 word.Activate();
                 return;
             }

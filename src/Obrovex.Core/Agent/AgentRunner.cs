@@ -53,18 +53,18 @@ public sealed class AgentRunner
                 return new AgentResult(reply.Text.Trim(), false);
             }
 
-            List<ToolResultMessage> list = new List<ToolResultMessage>(reply.Calls.Count);
+            List<ToolResultMessage> results = new List<ToolResultMessage>(reply.Calls.Count);
             foreach (ToolCall call in reply.Calls)
             {
                 // This check runs before each call, so later calls in the same reply never start
                 // once cancelled.
                 ct.ThrowIfCancellationRequested();
-                ToolOutcome item = await RunToolAsync(call, progress, ct);
-                list.Add(new ToolResultMessage(call, item));
+                ToolOutcome outcome = await RunToolAsync(call, progress, ct);
+                results.Add(new ToolResultMessage(call, outcome));
             }
 
             // أداة احتاجت كلام المستخدم: يُنهى الطلب هنا وتُعاد أسئلتها بلا تكرار.
-            List<string> questions = list
+            List<string> questions = results
                 .Where(r => r.Outcome.AsksUser)
                 .Select(r => r.Outcome.Message)
                 .Distinct()
@@ -74,11 +74,11 @@ public sealed class AgentRunner
                 string ask = string.Join(" ", questions);
                 // The results are recorded rather than sent, so the brain gives no further reply,
                 // and the joined questions become the answer.
-                brain.RecordToolResults(list, ask);
+                brain.RecordToolResults(results, ask);
                 return new AgentResult(ask, false);
             }
 
-            reply = await brain.SendToolResultsAsync(list, ct);
+            reply = await brain.SendToolResultsAsync(results, ct);
         }
 
         // The reply after the last allowed step is still the answer when it has no calls.
@@ -87,7 +87,7 @@ public sealed class AgentRunner
 
     private async Task<ToolOutcome> RunToolAsync(ToolCall call, IProgress<AgentEvent> progress, CancellationToken ct)
     {
-        ITool tool = registry.Find(call.Name);
+        ITool? tool = registry.Find(call.Name);
         if (tool is null)
         {
             audit.Record(call.Name, "unknown_tool");
@@ -134,9 +134,9 @@ public sealed class AgentRunner
             audit.Record(call.Name, "cancelled");
             throw;
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            result = ToolOutcome.Fail("تعذّر التنفيذ: " + ex2.Message);
+            result = ToolOutcome.Fail("تعذّر التنفيذ: " + ex.Message);
         }
 
         audit.Record(call.Name, result.Success ? "ok" : "failed");
