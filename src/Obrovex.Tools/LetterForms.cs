@@ -47,7 +47,7 @@ public static partial class LetterForms
         var keepHead = LetterStart(oldBlocks);
         var look = Learn(oldBlocks.Skip(keepHead).ToList(), letter.Date) ?? (LetterLook.Standard with
         {
-            Font = MostUsedFont(oldBlocks.Take(keepHead)) ?? "Simplified Arabic",
+            Font = MostUsedFont(oldBlocks.Take(keepHead)) ?? WordDocuments.FontName,
         });
         foreach (var e in oldBlocks.Skip(keepHead)) e.Remove();
 
@@ -105,8 +105,8 @@ public static partial class LetterForms
         if (lines.Count == 0) return null;
         var runs = all.SelectMany(OwnRuns).Select(r => (r, n: r.InnerText.Count(ch => !char.IsWhiteSpace(ch)))).Where(x => x.n > 0).ToList();
         var font = Dominant(runs, r => r.RunProperties?.RunFonts?.ComplexScript?.Value);
-        // Sizes are half-points, so the fallback 32 is 16 pt.
-        var size = int.TryParse(Dominant(runs, r => r.RunProperties?.FontSizeComplexScript?.Val?.Value ?? r.RunProperties?.FontSize?.Val?.Value), out var s) ? s : 32;
+        // Sizes are half-points, so the fallback body size is 16 pt.
+        var size = int.TryParse(Dominant(runs, r => r.RunProperties?.FontSizeComplexScript?.Val?.Value ?? r.RunProperties?.FontSize?.Val?.Value), out var s) ? s : WordDocuments.BodySize;
         // Bold when bold runs hold at least half the non-space characters, for example 50 of 100.
         // A bold switched off (w:val="false") is not bold.
         var bold = runs.Where(x => (x.r.RunProperties?.Bold?.Val?.Value ?? x.r.RunProperties?.Bold != null)

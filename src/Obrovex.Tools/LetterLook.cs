@@ -20,5 +20,5 @@ internal sealed record LetterLook(
     Paragraph? Trailer = null)
 {
     /// <summary>The everyday official style.</summary>
-    public static readonly LetterLook Standard = new("Simplified Arabic", 32, 34, 24, false);
+    public static readonly LetterLook Standard = new(WordDocuments.FontName, WordDocuments.BodySize, WordDocuments.HeadSize, WordDocuments.SmallSize, false);
 }
