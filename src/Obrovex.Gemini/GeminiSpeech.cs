@@ -89,8 +89,8 @@ public sealed partial class GeminiTextToSpeech : ITextToSpeech
         // Only the first part carrying inlineData is used; any other parts are ignored.
         var audio =
             root["candidates"]?[0]?["content"]?["parts"]?.AsArray()
-            .Select((JsonNode? p) => p?["inlineData"])
-            .FirstOrDefault((JsonNode? d) => d != null);
+            .Select(p => p?["inlineData"])
+            .FirstOrDefault(d => d != null);
         if(audio is null)
         {
             throw new BrainException("ما وصل صوت من خدمة النطق.");

@@ -1,5 +1,5 @@
 using System.Text;
-using System.Text.Json.Nodes;
+using System.Text.Json;
 using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;
 
@@ -33,9 +33,9 @@ public sealed class ExcelDescribeTool : ITool
     }
 
     // A summary of a local file: nothing leaves the machine, so there is nothing to disclose.
-    public string DescribeForConfirmation(System.Text.Json.JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
-    public Task<ToolOutcome> ExecuteAsync(System.Text.Json.JsonElement args, CancellationToken ct)
+    public Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {
         // Resolved before loading, so only an attached file is ever read.
         var path = AttachedFile.Resolve(attachments, ToolArgs.RequiredString(args, "path"));

@@ -50,7 +50,7 @@ public sealed class ExcelFilterTool : ITool
                 "path", "conditions", "result_name"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
     public Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {

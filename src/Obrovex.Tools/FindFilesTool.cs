@@ -30,7 +30,7 @@ public sealed class FindFilesTool : ITool
                 "query"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
     public Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {
@@ -87,7 +87,7 @@ public sealed class OpenFileTool : ITool
                 "path"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
     public Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {
@@ -128,7 +128,7 @@ public sealed class ReadFileTool : ITool
                 "path"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
     public async Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {

@@ -25,7 +25,7 @@ public sealed class CreateFolderTool : ITool
                 "path"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
     public Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {
@@ -62,7 +62,7 @@ public sealed class MoveFileTool : ITool
                 "source", "destination_folder"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args) => "";
+    public string DescribeForConfirmation(JsonElement args) => "";
 
     public Task<ToolOutcome> ExecuteAsync(JsonElement args, CancellationToken ct)
     {
@@ -104,7 +104,7 @@ public sealed class RecycleFileTool : ITool
                 "path"));
     }
 
-    public string? DescribeForConfirmation(JsonElement args)
+    public string DescribeForConfirmation(JsonElement args)
     {
         var path = guard.Resolve(ToolArgs.RequiredString(args, "path"));
         return $"راح أحذف «{Path.GetFileName(path)}» من {Path.GetDirectoryName(path)} وأنقله لسلة المحذوفات.";

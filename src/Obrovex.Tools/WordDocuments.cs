@@ -402,11 +402,10 @@ public static class WordDocuments
                     Fill = "E7E6E6"         // light grey
                 });
             props.Append(new TableCellVerticalAlignment { Val = TableVerticalAlignmentValues.Center });
-            var cell = new TableCell(
+            return new TableCell(
                 props,
                 Para(text, JustificationValues.Center,
                     size, look.Font, bold: header || look.BoldBody, after: 0));
-            return cell;
         }
 
         TableRow Row(IEnumerable<string> cells, bool header)
@@ -444,8 +443,8 @@ public static class WordDocuments
                 new InsideHorizontalBorder { Val = BorderValues.None },
                 new InsideVerticalBorder { Val = BorderValues.None }),
             new TableLayout { Type = TableLayoutValues.Fixed }),
-        new TableGrid(new GridColumn { Width = (4693).ToString() },
-            new GridColumn { Width = (4693).ToString() }),
+        new TableGrid(new GridColumn { Width = "4693" },
+            new GridColumn { Width = "4693" }),
         new TableRow(BuildContentCell(right), BuildContentCell(left)));
 
     /// <summary>
@@ -457,7 +456,7 @@ public static class WordDocuments
         // 4693 twips is half of the 9386 text width.
         var cell = new TableCell(
             new TableCellProperties(
-                new TableCellWidth { Width = (4693).ToString(), Type = TableWidthUnitValues.Dxa }));
+                new TableCellWidth { Width = "4693", Type = TableWidthUnitValues.Dxa }));
         // A table cell must hold at least one paragraph, hence the empty one.
         cell.Append(content.Length > 0 ? content :
             new[] { new Paragraph(new ParagraphProperties(new BiDi())) });
@@ -482,7 +481,7 @@ public static class WordDocuments
     private static PageBorders Borders()
     {
         const int w = 12;  // eighths of a point (1.5pt)
-        var b = new PageBorders(
+        return new PageBorders(
             new TopBorder { Val = BorderValues.Double, Size = w,
                 Space = 24, Color = "000000" },
             new LeftBorder { Val = BorderValues.Double, Size = w,
@@ -495,7 +494,6 @@ public static class WordDocuments
             // The Space of 24 is measured in points from the page edge, not from the text.
             OffsetFrom = PageBorderOffsetValues.Page
         };
-        return b;
     }
 
     // A centred footer holding a PAGE field, referenced from the last

@@ -67,7 +67,7 @@ public sealed class WordEditTool(PathGuard guard, string backupFolder) : ITool
             result = edit();
         }
         catch (Exception e) when (e is IOException or InvalidDataException or System.Xml.XmlException
-            or DocumentFormat.OpenXml.Packaging.OpenXmlPackageException or FormatException)
+            or OpenXmlPackageException or FormatException)
         {
             File.Copy(backup, path, overwrite: true);
             result = new(false, "ما كدرت أعدّل الملف، ورجّعته مثل ما كان.");
