@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;
 

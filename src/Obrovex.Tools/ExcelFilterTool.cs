@@ -1,6 +1,4 @@
-using System.IO;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;
 

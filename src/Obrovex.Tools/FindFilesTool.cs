@@ -1,7 +1,5 @@
 using System.Globalization;
-using System.IO;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;
 

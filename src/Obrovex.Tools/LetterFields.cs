@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
-using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;
 
 namespace Obrovex.Tools;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using DocumentFormat.OpenXml.Packaging;
 using Obrovex.Core.Safety;
 using Obrovex.Core.Tools;

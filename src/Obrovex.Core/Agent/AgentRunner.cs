@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Obrovex.Core.Audit;
 using Obrovex.Core.Brain;
 using Obrovex.Core.Tools;

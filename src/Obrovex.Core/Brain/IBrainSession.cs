@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Obrovex.Core.Brain
 {
     public interface IBrainSession

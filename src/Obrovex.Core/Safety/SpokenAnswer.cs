@@ -1,5 +1,3 @@
-using Obrovex.Core.Brain;
-
 namespace Obrovex.Core.Safety
 {
     /// <summary>

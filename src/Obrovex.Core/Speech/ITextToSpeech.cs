@@ -1,6 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Obrovex.Core.Speech
 {
     public interface ITextToSpeech
