@@ -39,13 +39,13 @@ public sealed class GeminiSpeechToText : ISpeechToText
         var parts =
             root["candidates"]?[0]?["content"]?["parts"]?.AsArray()
             ?? [];
-      // Parts flagged as thoughts are dropped so reasoning text never enters the transcript. The
-      // outer trim, quote trim and final trim turn ` "hello " ` into `hello`, so whitespace inside
-      // the quotes goes too.
-      return string.Concat(parts
-              .Where(p => p?["thought"]?.GetValue<bool>() != true)
-              .Select(p => p?["text"]?.GetValue<string>() ?? "")).Trim().Trim('"', '«', '»')
-        .Trim();
+        // Parts flagged as thoughts are dropped so reasoning text never enters the transcript. The
+        // outer trim, quote trim and final trim turn ` "hello " ` into `hello`, so whitespace inside
+        // the quotes goes too.
+        return string.Concat(parts
+            .Where(p => p?["thought"]?.GetValue<bool>() != true)
+            .Select(p => p?["text"]?.GetValue<string>() ?? "")).Trim().Trim('"', '«', '»')
+            .Trim();
     }
 }
 public sealed partial class GeminiTextToSpeech : ITextToSpeech
@@ -102,17 +102,16 @@ public sealed partial class GeminiTextToSpeech : ITextToSpeech
         return new SpeechAudio(Convert.FromBase64String(data), ParseRate(mime));
     }
 
-      // Gemini reports the raw PCM format as e.g. audio/L16;codec=pcm;rate=24000.
-      // Guessing the rate makes the voice slow or fast, so trust the header when present.
-      internal static int ParseRate(string mime)
-      {
-          var m = RateRegex().Match(mime);
-          // "audio/L16;codec=pcm;rate=16000" gives 16000. No rate, or digits too long for an int,
-          // gives 24000.
-          return !m.Success || !int.TryParse(m.Groups[1].Value, out var rate) ? DefaultSampleRate : rate;
-      }
+    // Gemini reports the raw PCM format as e.g. audio/L16;codec=pcm;rate=24000.
+    // Guessing the rate makes the voice slow or fast, so trust the header when present.
+    internal static int ParseRate(string mime)
+    {
+        var m = RateRegex().Match(mime);
+        // "audio/L16;codec=pcm;rate=16000" gives 16000. No rate, or digits too long for an int,
+        // gives 24000.
+        return !m.Success || !int.TryParse(m.Groups[1].Value, out var rate) ? DefaultSampleRate : rate;
+    }
 
-
-      [GeneratedRegex("rate=(\\d+)")]
-      private static partial Regex RateRegex();
+    [GeneratedRegex("rate=(\\d+)")]
+    private static partial Regex RateRegex();
 }
