@@ -14,7 +14,7 @@ public sealed record QueryResult(SheetTable Table, IReadOnlyList<object?[]> Matc
 /// The deterministic part of "show me all employees with N years' service or less": apply the
 /// conditions, then add a column with each matched row's years of service.
 /// </summary>
-public static partial class ExcelQuery
+public static class ExcelQuery
 {
     /// <summary>
     /// Evaluate matches these names exactly. Any other name falls through to the ordered
